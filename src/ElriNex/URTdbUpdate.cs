@@ -876,7 +876,7 @@ namespace ElriNex
         {
             // Every call creates a new ResourceManager. A missing ID returns null, which the
             // callers use directly.
-            ResourceManager objRM = new ResourceManager("ElriNex.resources", Assembly.GetExecutingAssembly());
+            ResourceManager objRM = new ResourceManager("JaltaRen.resources", Assembly.GetExecutingAssembly());
             string strTmp = iID.ToString();
             string strValue = objRM.GetString(strTmp);
             return strValue;
