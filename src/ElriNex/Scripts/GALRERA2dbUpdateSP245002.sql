@@ -1,0 +1,3 @@
+-- Schema update to 2.4.5.002: records the version it brings.
+UPDATE Misc SET Description = '2.4.5.002' WHERE Name = 'Version'
+GO

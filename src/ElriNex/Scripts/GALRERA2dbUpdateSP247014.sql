@@ -1,0 +1,3 @@
+-- Schema update to 2.4.7.014: records the version it brings.
+UPDATE Misc SET Description = '2.4.7.014' WHERE Name = 'Version'
+GO

@@ -1,0 +1,5 @@
+-- Base localization (JA): records the language in Misc row LanguageUpdate.
+DELETE FROM Misc WHERE Name = 'LanguageUpdate'
+GO
+INSERT INTO Misc (Name, Description) VALUES ('LanguageUpdate', 'JA')
+GO

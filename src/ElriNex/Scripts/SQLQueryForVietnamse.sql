@@ -1,0 +1,5 @@
+-- Base localization (VI): records the language in Misc row LanguageUpdate.
+DELETE FROM Misc WHERE Name = 'LanguageUpdate'
+GO
+INSERT INTO Misc (Name, Description) VALUES ('LanguageUpdate', 'VI')
+GO
