@@ -212,6 +212,8 @@ namespace ElriNex
             // GetSelectedLanguage may end the process through getRegistryValue if the LanguageID
             // value is missing.
             m_LanguageID = GetSelectedLanguage(out strError);
+            // Hidden first, so that Show maps the window while Load is still running.
+            this.Visible = false;
             this.Show();
             
             string strSP = "Service Pack 9";
