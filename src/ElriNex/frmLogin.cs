@@ -101,7 +101,6 @@ namespace ElriNex
             // btnOK
             // 
             this.btnOK.Anchor = AnchorStyles.Bottom;
-            this.btnOK.DialogResult = DialogResult.OK;
             this.btnOK.Location = new System.Drawing.Point(62, 285);
             this.btnOK.Name = "btnOK";
             this.btnOK.Size = new System.Drawing.Size(75, 23);
@@ -399,8 +398,7 @@ namespace ElriNex
                         m_DBUpdate.LoadResourceText(102 + m_DBUpdate.m_LanguageID)) ,
                         m_DBUpdate.GetProductName() ,  MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
-                    // btnOK carries DialogResult.OK, which would close the dialog after this
-                    // handler. None keeps it open for another try.
+                    // None keeps the dialog open for another try.
                     this.DialogResult = DialogResult.None;
                     this.txtUser.Focus();
                 }
