@@ -1064,7 +1064,7 @@ namespace ElriNex
             // empty string.
             if (strInstallPath == null || strInstallPath == "")
             {
-                strError = string.Format("No registry value {0} for key {1} found.", strInstallPath, reg);
+                strError = string.Format("No registry value {0} for key {1} found.", "UnityInstallPath", reg);
                 return "";
             }
             // The path gets a trailing backslash so that the file name joins correctly.

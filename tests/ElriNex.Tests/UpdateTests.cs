@@ -47,10 +47,10 @@ namespace ElriNex.Tests
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(StandIns.Key, true))
                 key.DeleteValue("UnityInstallPath");
-            Assert.StartsWith("No registry value", s.Run(new string[0]).Messages.Single());
+            Assert.Equal("No registry value UnityInstallPath for key " + StandIns.Key + " found." + StandIns.NotApplied, s.Run(new string[0]).Messages.Single());
 
             Registry.LocalMachine.DeleteSubKeyTree(StandIns.Key);
-            Assert.Equal(@"No registry key " + StandIns.Key + " found." + StandIns.NotApplied, s.Run(new string[0]).Messages.Single());
+            Assert.Equal("No registry key " + StandIns.Key + " found." + StandIns.NotApplied, s.Run(new string[0]).Messages.Single());
         }
 
         [Fact]
