@@ -58,8 +58,10 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e)
             {
+                if (!(e is IOException))
+                    Console.WriteLine("session ended: {0}", e.Message);
             }
             finally
             {
@@ -272,7 +274,6 @@ namespace SqlServerStandIn
             int request = p[at] | p[at + 1] << 8;
             if (request == 5)
             {
-                EndTransaction(false);
                 transaction = connection.BeginTransaction();
                 w.EnvChange(8, TokenWriter.Varbyte(BitConverter.GetBytes(++transactionId)), TokenWriter.Varbyte());
             }

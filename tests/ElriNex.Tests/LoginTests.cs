@@ -16,16 +16,11 @@ namespace ElriNex.Tests
             s.Install("EN");
         }
 
-        static T Control<T>(frmLogin login, string name)
-        {
-            return StandIns.Field<T>(login, name);
-        }
-
         static void Submit(frmLogin login, string user, string password)
         {
-            Control<TextBox>(login, "txtUser").Text = user;
-            Control<TextBox>(login, "txtPassword").Text = password;
-            Control<Button>(login, "btnOK").PerformClick();
+            StandIns.Field<TextBox>(login, "txtUser").Text = user;
+            StandIns.Field<TextBox>(login, "txtPassword").Text = password;
+            StandIns.Field<Button>(login, "btnOK").PerformClick();
         }
 
         [Fact]
@@ -35,16 +30,16 @@ namespace ElriNex.Tests
             Updater run = s.Run(s.Args("Login", password: "wrong"), null,
                 login =>
                 {
-                    TextBox user = Control<TextBox>(login, "txtUser");
-                    Button ok = Control<Button>(login, "btnOK");
-                    seen.Add(Control<TextBox>(login, "txtServer").Text);
-                    seen.Add(Control<TextBox>(login, "txtServer").Enabled);
+                    TextBox user = StandIns.Field<TextBox>(login, "txtUser");
+                    Button ok = StandIns.Field<Button>(login, "btnOK");
+                    seen.Add(StandIns.Field<TextBox>(login, "txtServer").Text);
+                    seen.Add(StandIns.Field<TextBox>(login, "txtServer").Enabled);
                     user.Text = "";
                     seen.Add(ok.Enabled);
-                    Control<RadioButton>(login, "radWinAuthen").Checked = true;
+                    StandIns.Field<RadioButton>(login, "radWinAuthen").Checked = true;
                     seen.Add(ok.Enabled);
                     seen.Add(user.Enabled);
-                    Control<RadioButton>(login, "radSQLAuthen").Checked = true;
+                    StandIns.Field<RadioButton>(login, "radSQLAuthen").Checked = true;
                     Submit(login, "updater", "wrong");
                 },
                 login => Submit(login, "updater", StandIns.Password));
