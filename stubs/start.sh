@@ -10,6 +10,7 @@ dotnet build "$top/ElriNex.sln" -nologo -v q > /dev/null
 
 # The installer's registry, with the install path filled in, in a folder of its own.
 registry=$(mktemp -d)
+trap 'rm -rf "$registry"' EXIT
 cp -r "$here/Registry/." "$registry"
 find "$registry" -name values.xml -exec sed -i "s|@STUBS@|$here|" {} +
 
