@@ -28,7 +28,6 @@ namespace SqlServerStandIn
         readonly Dictionary<string, Database> databases;
         int packetSize = 4096;
         byte packetId;
-        Login login;
         Database database;
         SqliteConnection connection;
         SqliteTransaction transaction;
@@ -160,10 +159,9 @@ namespace SqlServerStandIn
                 w.Error(4060, 11, string.Format("Cannot open database \"{0}\" requested by the login. The login failed.", name), 0);
             else
             {
-                login = found;
                 connection = new SqliteConnection(database.ConnectionString);
                 connection.Open();
-                connection.CreateFunction("IS_MEMBER", (string role) => role == "db_owner" ? (login.DbOwner ? 1 : 0) : (int?)null);
+                connection.CreateFunction("IS_MEMBER", (string role) => role == "db_owner" ? (found.DbOwner ? 1 : 0) : (int?)null);
                 w.EnvChange(1, TokenWriter.Varchar(database.Name), TokenWriter.Varchar(""));
                 w.EnvChange(7, TokenWriter.Varbyte(TokenWriter.Collation), TokenWriter.Varbyte());
                 w.LoginAck("SQL Server stand-in");
