@@ -1,11 +1,13 @@
 #!/usr/bin/env bash
 # Starts the updater as a user would, on the stand-ins of this folder: the SQL Server stand-in
-# (SqlServer/, on 127.0.0.1:14330, left running so that a later run finds the updated database)
-# and the installer stand-in (Registry/ and Install/). Arguments go to the updater unchanged.
+# (SqlServer/, on 127.0.0.1:14330, left running so that a later run finds the updated database),
+# the installer stand-in (Registry/ and Install/) and the sign-in stand-in (gss-ntlmssp with the
+# signed-in Windows account in SqlServer/windows-users.txt). Arguments go to the updater unchanged.
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 top=$(dirname "$here")
 port=14330
+export NTLM_USER_FILE="$here/SqlServer/windows-users.txt"
 dotnet build "$top/ElriNex.sln" -nologo -v q > /dev/null
 
 # The installer's registry, with the install path filled in, in a folder of its own.

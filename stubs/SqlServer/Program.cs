@@ -1,5 +1,5 @@
 // Stand-in for SQL Server: a small TDS 7.4 server on 127.0.0.1 that serves the logins of
-// logins.txt and one in-memory SQLite database per seed script (seeds/NAME.sql).
+// logins.txt (SQL logins, and Windows logins checked through GSSAPI against NTLM_USER_FILE) and one in-memory SQLite database per seed script (seeds/NAME.sql).
 // Usage: SqlServer PORT [SEED_FOLDER]
 using System.Net;
 using System.Net.Sockets;
@@ -9,7 +9,7 @@ namespace SqlServerStandIn
 {
     sealed class Login
     {
-        public string Password;
+        public string Password; // null for a Windows login, which logs in only through SSPI
         public bool DbOwner;
     }
 
@@ -54,7 +54,7 @@ namespace SqlServerStandIn
             {
                 string[] f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (f.Length == 3 && !f[0].StartsWith("#"))
-                    logins[f[0]] = new Login { Password = f[1], DbOwner = f[2] == "1" };
+                    logins[f[0]] = new Login { Password = f[1] == "-" ? null : f[1], DbOwner = f[2] == "1" };
             }
 
             var databases = new Dictionary<string, Database>(StringComparer.OrdinalIgnoreCase);

@@ -1,7 +1,8 @@
 // Stand-in for SQL Server: one client connection, speaking the TDS messages that SqlClient sends
-// (PRELOGIN, LOGIN7, SQL batch, transaction manager request, attention). The SQL itself runs in
+// (PRELOGIN, LOGIN7 with its SSPI messages, SQL batch, transaction manager request, attention). The SQL itself runs in
 // SQLite; the T-SQL that SQLite lacks (IF EXISTS, server settings) is handled here.
 using System.Globalization;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -151,9 +152,11 @@ namespace SqlServerStandIn
 
         bool Login7(byte[] p)
         {
-            string user = Field(p, 40), name = Field(p, 68);
+            // OptionFlags2 bit 0x80 (fIntSecurity): a Windows login, whose SSPI token replaces user and password.
+            bool windows = (p[25] & 0x80) != 0;
+            string user = windows ? WindowsLogin(p) : Field(p, 40), name = Field(p, 68);
             var w = new TokenWriter();
-            if (!logins.TryGetValue(user, out Login found) || found.Password != Password(p))
+            if (user == null || !logins.TryGetValue(user, out Login found) || found.Password != (windows ? null : Password(p)))
                 w.Error(18456, 14, string.Format("Login failed for user '{0}'.", user), 0);
             else if (!databases.TryGetValue(name, out database))
                 w.Error(4060, 11, string.Format("Cannot open database \"{0}\" requested by the login. The login failed.", name), 0);
@@ -176,6 +179,33 @@ namespace SqlServerStandIn
             w.Done(0x02, 0, 0);
             Send(w.ToArray());
             return false;
+        }
+
+        // Negotiates with the client's SSPI tokens (the first at ibSSPI/cbSSPI, then SSPI messages, 0x11)
+        // and gives the account it proved, DOMAIN\user, or null.
+        string WindowsLogin(byte[] p)
+        {
+            byte[] token = new byte[p[80] | p[81] << 8];
+            Buffer.BlockCopy(p, p[78] | p[79] << 8, token, 0, token.Length);
+            using (var server = new NegotiateAuthentication(new NegotiateAuthenticationServerOptions { Package = "Negotiate" }))
+            {
+                while (true)
+                {
+                    byte[] blob = server.GetOutgoingBlob(token, out NegotiateAuthenticationStatusCode status);
+                    if (status == NegotiateAuthenticationStatusCode.Completed)
+                        return server.RemoteIdentity.Name;
+                    if (status != NegotiateAuthenticationStatusCode.ContinueNeeded)
+                    {
+                        Console.WriteLine("Windows login refused: {0}", status);
+                        return null;
+                    }
+                    var w = new TokenWriter();
+                    w.Sspi(blob);
+                    Send(w.ToArray());
+                    if (!ReadMessage(out byte type, out _, out token) || type != 0x11)
+                        return null;
+                }
+            }
         }
 
         static string Field(byte[] p, int at)
@@ -341,6 +371,13 @@ namespace SqlServerStandIn
             w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
             w.Write(name);
             w.Write(new byte[] { 0x0F, 0x00, 0x07, 0xD0 });
+        }
+
+        public void Sspi(byte[] token)
+        {
+            w.Write((byte)0xED);
+            w.Write((ushort)token.Length);
+            w.Write(token);
         }
 
         public void Error(int number, byte severity, string message, int line)
