@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -62,6 +63,23 @@ namespace ElriNex.Tests
 
             Assert.Equal(new[] { Warning, Warning, StandIns.Applied }, run.Messages);
             Assert.Equal("2.9.0.000", s.Misc("Owner")["Version"]);
+        }
+
+        [Fact]
+        public void WindowsAuthenticationLogsInAsTheSignedInAccount()
+        {
+            string[] args = s.Args("Windows", "x", "x").Concat(new[] { "w" }).ToArray();
+            Assert.Equal(new[] { StandIns.Applied }, s.Run(args).Messages);
+            Assert.Equal("2.9.0.000", s.Misc("Windows")["Version"]);
+
+            Updater run = s.Run(s.Args("WindowsDialog", password: "wrong"), null, login =>
+            {
+                StandIns.Field<RadioButton>(login, "radWinAuthen").Checked = true;
+                StandIns.Field<Button>(login, "btnOK").PerformClick();
+            });
+            Assert.Equal(new[] { StandIns.Applied }, run.Messages);
+            Assert.Equal("", run.Form.m_strUserName);
+            Assert.Equal("2.9.0.000", s.Misc("WindowsDialog")["Version"]);
         }
     }
 }

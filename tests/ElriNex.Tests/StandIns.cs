@@ -23,8 +23,9 @@ namespace ElriNex.Tests
     }
 
     /// <summary>
-    /// The SQL Server stand-in on a free loopback port, serving a database for each test, and a
-    /// registry of the tests' own under MONO_REGISTRY_PATH, written as the installer writes it.
+    /// The SQL Server stand-in on a free loopback port, serving a database for each test, the
+    /// sign-in stand-in's Windows account, and a registry of the tests' own under
+    /// MONO_REGISTRY_PATH, written as the installer writes it.
     /// </summary>
     public sealed class StandIns : IDisposable
     {
@@ -45,6 +46,8 @@ namespace ElriNex.Tests
             { "Broken", "('Version', '2.3.0.000')" },
             { "Login", "('Version', '2.3.0.000')" },
             { "Owner", "('Version', '2.3.0.000')" },
+            { "Windows", "('Version', '2.3.0.000')" },
+            { "WindowsDialog", "('Version', '2.3.0.000')" },
             { "German", "('Version', '2.3.0.000')" },
             { "Russian", "('Version', '2.3.0.000')" },
             { "RussianAgain", "('Version', '2.3.0.000'), ('LanguageUpdate', 'RU')" },
@@ -73,6 +76,8 @@ namespace ElriNex.Tests
             Server = "127.0.0.1," + port;
 
             string program = typeof(StandIns).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "SqlServerStandIn").Value;
+            // The signed-in Windows account, for this process's client and the stand-in alike.
+            Environment.SetEnvironmentVariable("NTLM_USER_FILE", Path.Combine(Path.GetDirectoryName(program), "windows-users.txt"));
             server = new Process
             {
                 StartInfo = new ProcessStartInfo("dotnet", string.Format("\"{0}\" {1} \"{2}\"", program, port, seeds))
