@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: one client connection, speaking the TDS messages that SqlClient sends
-// (PRELOGIN, LOGIN7 with its SSPI messages, SQL batch, transaction manager request, attention). The SQL itself runs in
-// SQLite; the T-SQL that SQLite lacks (IF EXISTS, server settings) is handled here.
+// (PRELOGIN, LOGIN7 with its SSPI messages, SQL batch, transaction manager request, attention).
+// The SQL itself runs in SQLite; the T-SQL that SQLite lacks (IF EXISTS, server settings) is
+// handled here.
 using System.Globalization;
 using System.Net.Security;
 using System.Net.Sockets;
