@@ -1,5 +1,6 @@
 // Stand-in for SQL Server: a small TDS 7.4 server on 127.0.0.1 that serves the logins of
-// logins.txt (SQL logins, and Windows logins checked through GSSAPI against NTLM_USER_FILE) and one in-memory SQLite database per seed script (seeds/NAME.sql).
+// logins.txt (SQL logins, and Windows logins checked through GSSAPI against NTLM_USER_FILE) and
+// one in-memory SQLite database per seed script (seeds/NAME.sql).
 // Usage: SqlServer PORT [SEED_FOLDER]
 using System.Net;
 using System.Net.Sockets;
