@@ -450,6 +450,7 @@ namespace ElriNex
             // and bSQLAuthentication through this form before OK is returned.
             if (OpenConnection(objConn, out strError) == false)
             {
+                strError = string.Empty;
                 frmLogin fmr = new frmLogin(this, strSqlServer, m_strDatabase);
                 if (fmr.ShowDialog() == DialogResult.OK)
                 {
@@ -462,7 +463,7 @@ namespace ElriNex
                     objConn.Open();
                 }
                 else
-                    Application.Exit();
+                    return false;
             }
             //Is the selected SQL database user is DBO
             string strSQL = "select IS_MEMBER('db_owner')";

@@ -55,6 +55,15 @@ namespace ElriNex.Tests
         }
 
         [Fact]
+        public void CancelOnTheFirstLoginDialogEndsWithoutTheUpdate()
+        {
+            Updater run = s.Run(s.Args("Cancel", password: "wrong"));
+
+            Assert.Equal(new[] { StandIns.NotApplied }, run.Messages);
+            Assert.Equal("2.3.0.000", s.Misc("Cancel")["Version"]);
+        }
+
+        [Fact]
         public void LoginWithoutDbOwnerIsWarnedAndAskedForAgain()
         {
             Updater run = s.Run(s.Args("Owner", "reader", "Read-0nly"), null,

@@ -45,6 +45,7 @@ namespace ElriNex.Tests
             { "Missing", "('Version', '2.3.0.000')" },
             { "Broken", "('Version', '2.3.0.000')" },
             { "Login", "('Version', '2.3.0.000')" },
+            { "Cancel", "('Version', '2.3.0.000')" },
             { "Owner", "('Version', '2.3.0.000')" },
             { "Windows", "('Version', '2.3.0.000')" },
             { "WindowsDialog", "('Version', '2.3.0.000')" },
