@@ -17,7 +17,8 @@ namespace ElriNex
         LANG_RU = 900,
         LANG_PL = 1000,
         LANG_HU = 1100,
-        LANG_TR = 1200
+        LANG_TR = 1200,
+        LANG_VI = 1300
     }
 
     /// <summary>

@@ -953,6 +953,9 @@ namespace ElriNex
                     case "TR":
                         m_LanguageID = (int)CINT_LANG_TYPES.LANG_TR;
                         break;
+                    case "VI":
+                        m_LanguageID = (int)CINT_LANG_TYPES.LANG_VI;
+                        break;
                     default:
                         m_LanguageID = (int)CINT_LANG_TYPES.LANG_EN;
                         break;

@@ -32,7 +32,7 @@ namespace ElriNex.Tests
 
             // Every language has every text the program reads; an unknown language is English.
             var offsets = new List<int>();
-            foreach (string language in new[] { "EN", "DE", "FR", "IT", "ES", "ZH-CN", "JA", "KO", "PT-BR", "RU", "PL", "HU", "TR", "XX" })
+            foreach (string language in new[] { "EN", "DE", "FR", "IT", "ES", "ZH-CN", "JA", "KO", "PT-BR", "RU", "PL", "HU", "TR", "VI", "XX" })
             {
                 s.Install(language);
                 string error;
@@ -40,7 +40,7 @@ namespace ElriNex.Tests
                 offsets.Add(offset);
                 Assert.All(TextIds, id => Assert.False(string.IsNullOrEmpty(run.Form.LoadResourceText(id + offset)), language + " " + id));
             }
-            Assert.Equal(Enumerable.Range(0, 13).Select(i => i * 100).Concat(new[] { 0 }), offsets);
+            Assert.Equal(Enumerable.Range(0, 14).Select(i => i * 100).Concat(new[] { 0 }), offsets);
         }
 
         [Fact]
@@ -61,6 +61,12 @@ namespace ElriNex.Tests
             });
 
             Assert.Equal(new[] { "Не найдено: SQLQueryForRussianSP9.sql\nОбновление не применено." }, run.Messages);
+
+            // A Vietnamese install runs its base script and its SP9 script as well.
+            s.Install("VI");
+            Assert.Equal(new[] { "Bản cập nhật đã được áp dụng thành công." }, s.Run(s.Args("Vietnamese")).Messages);
+            Assert.Equal("VI", s.Misc("Vietnamese")["LanguageUpdate"]);
+            Assert.Equal("VI", s.Misc("Vietnamese")["LanguageUpdateSP9"]);
         }
     }
 }

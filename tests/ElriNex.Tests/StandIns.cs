@@ -51,6 +51,7 @@ namespace ElriNex.Tests
             { "WindowsDialog", "('Version', '2.3.0.000')" },
             { "German", "('Version', '2.3.0.000')" },
             { "Russian", "('Version', '2.3.0.000')" },
+            { "Vietnamese", "('Version', '2.3.0.000')" },
             { "RussianAgain", "('Version', '2.3.0.000'), ('LanguageUpdate', 'RU')" },
         };
 
