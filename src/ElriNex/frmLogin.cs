@@ -282,8 +282,8 @@ namespace ElriNex
                 // Each text id is a base number plus m_LanguageID. With an offset of 100, for
                 // example, the title comes from 212 instead of 112. Base 111 is not used here.
                 this.Text = m_DBUpdate.LoadResourceText(112 + m_DBUpdate.m_LanguageID);
-                this.lblServer.Text = m_DBUpdate.LoadResourceText(107 + m_DBUpdate.m_LanguageID);
-                this.lblDatabase.Text = m_DBUpdate.LoadResourceText(108 + m_DBUpdate.m_LanguageID);
+                this.lblServer.Text = m_DBUpdate.LoadResourceText((int)CINT_LOCALIZE_TXT.strLocPanelServer + m_DBUpdate.m_LanguageID);
+                this.lblDatabase.Text = m_DBUpdate.LoadResourceText((int)CINT_LOCALIZE_TXT.strLocDatabase + m_DBUpdate.m_LanguageID);
                 this.lblUser.Text = m_DBUpdate.LoadResourceText(109 + m_DBUpdate.m_LanguageID);
                 this.lblPassword.Text = m_DBUpdate.LoadResourceText(110 + m_DBUpdate.m_LanguageID);
                 this.btnOK.Text = m_DBUpdate.LoadResourceText(113 + m_DBUpdate.m_LanguageID);
@@ -393,9 +393,9 @@ namespace ElriNex
                      sqlConn.Dispose();
 
                     System.Windows.Forms.MessageBox.Show(string.Format("{0} '{1}' {2}\n{3}" , 
-                        m_DBUpdate.LoadResourceText(100+ m_DBUpdate.m_LanguageID) , strUserName , 
-                        m_DBUpdate.LoadResourceText(101 + m_DBUpdate.m_LanguageID) ,
-                        m_DBUpdate.LoadResourceText(102 + m_DBUpdate.m_LanguageID)) ,
+                        m_DBUpdate.LoadResourceText((int)CINT_LOCALIZE_TXT.strLocLoginUserName + m_DBUpdate.m_LanguageID) , strUserName , 
+                        m_DBUpdate.LoadResourceText((int)CINT_LOCALIZE_TXT.strLocQCOnCallInstallReqWarning + m_DBUpdate.m_LanguageID) ,
+                        m_DBUpdate.LoadResourceText((int)CINT_LOCALIZE_TXT.strLocPreferencesLoginFailedRetry + m_DBUpdate.m_LanguageID)) ,
                         m_DBUpdate.GetProductName() ,  MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
                     // None keeps the dialog open for another try.
