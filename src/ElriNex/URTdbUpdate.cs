@@ -23,7 +23,7 @@ namespace ElriNex
     {
         private System.ComponentModel.Container components;
         private const string LATEST_VERSION = "2.9.0.000";
-        // Next is used for status bar
+        // Next is used for the title bar
         private const string SERVICE_PACK = "9";
         
         // Variables
@@ -216,7 +216,7 @@ namespace ElriNex
             this.Visible = false;
             this.Show();
             
-            string strSP = "Service Pack 9";
+            string strSP = "Service Pack " + SERVICE_PACK;
             this.Text = string.Format("{0} - {1}", GetProductName(), strSP);
             // Localized text IDs are a base enum value plus the language ID. Each language's
             // strings occupy their own offset range in the resources.
@@ -844,7 +844,7 @@ namespace ElriNex
                 trans.Commit();
                 if (connection != null)
                 {
-                    strSql = string.Format("IF EXISTS (SELECT name FROM Misc WHERE Name = 'Version' and (CAST(REPLACE(Description, '.', '') AS INT)  >= CAST(REPLACE('{0}', '.', '') AS INT) AND CAST(REPLACE(Description, '.', '') AS INT) <= CAST(REPLACE('{1}', '.', '') AS INT))) DBCC SHRINKDATABASE (N'{2}', 5)", "2.2.2.005", "2.9.0.000", (strDatabase ?? string.Empty).Replace("'", "''"));
+                    strSql = string.Format("IF EXISTS (SELECT name FROM Misc WHERE Name = 'Version' and (CAST(REPLACE(Description, '.', '') AS INT)  >= CAST(REPLACE('{0}', '.', '') AS INT) AND CAST(REPLACE(Description, '.', '') AS INT) <= CAST(REPLACE('{1}', '.', '') AS INT))) DBCC SHRINKDATABASE (N'{2}', 5)", "2.2.2.005", LATEST_VERSION, (strDatabase ?? string.Empty).Replace("'", "''"));
                     ExecuteSqlCommand(connection, strSql);
                 }
             }
