@@ -880,9 +880,7 @@ namespace ElriNex
             // Every call creates a new ResourceManager. A missing ID returns null, which the
             // callers use directly.
             ResourceManager objRM = new ResourceManager("JaltaRen.resources", Assembly.GetExecutingAssembly());
-            string strTmp = iID.ToString();
-            string strValue = objRM.GetString(strTmp);
-            return strValue;
+            return objRM.GetString(iID.ToString());
         }
         #endregion 
 
@@ -1116,9 +1114,7 @@ namespace ElriNex
         /// <returns></returns>
         private string GetConfigValueWithDefault(string strKey, string strDefaultValue)
         {
-            string strValue = string.Empty;
-
-            strValue = GetConfigValue(strKey);
+            string strValue = GetConfigValue(strKey);
             if (string.IsNullOrEmpty(strValue))
             {
                 return strDefaultValue;
